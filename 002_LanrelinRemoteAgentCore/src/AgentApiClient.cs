@@ -83,7 +83,7 @@ public sealed class AgentApiClient : IAgentApiClient
     /// <summary>
     /// 408, 429 and any 5xx status are treated as retryable.
     /// </summary>
-    private static bool IsTransient(System.Net.HttpStatusCode code) => code is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests || (int)code >= 500;
+    private static bool IsTransient(System.Net.HttpStatusCode code) => code is System.Net.HttpStatusCode.RequestTimeout or (System.Net.HttpStatusCode)429 || (int)code >= 500;
     /// <summary>
     /// Starts at 500 ms, doubles each attempt and is capped at 8000 ms, plus 0–249 ms of jitter.
     /// For example, attempt 1 gives about 500 ms, attempt 3 about 2000 ms, and attempt 5 or later
