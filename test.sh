@@ -4,3 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Lanrelin.RemoteAgent.slnx
 dotnet test --no-build tests/LanrelinRemoteAgent.Tests
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+xvfb-run -a mono "$runner" tests/LanrelinRemoteAgentTray.Tests/bin/Debug/net48/LanrelinRemoteAgentTray.Tests.dll

@@ -21,6 +21,9 @@ public sealed class TrayApplicationContext : ApplicationContext
     public TrayApplicationContext()
     {
         _status = new StatusForm();
+        // Creates the window handle now, so OnMessage can marshal onto this thread before the
+        // status window is ever shown.
+        _ = _status.Handle;
         _icon = new NotifyIcon
         {
             Icon = SystemIcons.Shield,
