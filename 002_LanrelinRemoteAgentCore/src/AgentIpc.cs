@@ -110,6 +110,10 @@ public sealed class AgentIpcClient : IAsyncDisposable
             }
         }
         catch (IOException) { }
+        // The service went away: forgetting its pipe makes IsConnected false, which the end of the
+        // stream alone does not do on every platform, so the tray's connect loop reconnects.
+        if (_pipe == stream) { _pipe = null; _writer = null; }
+        stream.Dispose();
     }
     /// <summary>
     /// Returns a faulted task, rather than throwing, when ConnectAsync has not run.

@@ -21,3 +21,25 @@ public class IpcMessageTests
     [InlineData("{\"session_id\":\"s-1\"}")]
     public void LineThatIsNotAMessageGivesNull(string line) => Assert.Null(IpcMessage.Deserialize(line));
 }
+
+public class AgentIpcClientTests
+{
+    [Fact]
+    public async Task ExchangesLinesWithTheServiceAndNoticesWhenItGoesAway()
+    {
+        var service = new System.IO.Pipes.NamedPipeServerStream("LanrelinRemoteAgent", System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+        await using var client = new AgentIpcClient();
+        var received = new TaskCompletionSource<IpcMessage>();
+        client.MessageReceived += (_, message) => received.TrySetResult(message);
+        await Task.WhenAll(service.WaitForConnectionAsync(), client.ConnectAsync(CancellationToken.None));
+
+        await client.SendAsync(new IpcMessage(IpcMessageType.StatusRequest));
+        Assert.Equal("{\"type\":\"StatusRequest\"}", await new StreamReader(service).ReadLineAsync());
+        await service.WriteAsync(System.Text.Encoding.UTF8.GetBytes("not a message\n{\"type\":\"SessionEnded\",\"session_id\":\"s-1\"}\n"));
+        Assert.Equal(new IpcMessage(IpcMessageType.SessionEnded, "s-1"), await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        service.Dispose();
+        for (var tries = 0; tries < 50 && client.IsConnected; tries++) await Task.Delay(100);
+        Assert.False(client.IsConnected);
+    }
+}
