@@ -92,6 +92,20 @@ public sealed class TrayTests(TrayFixture tray) : IClassFixture<TrayFixture>
     }
 
     [Fact]
+    public void StatusWindowHidesWhenTheUserClosesItButNotAtShutdown()
+    {
+        var status = tray.Field<StatusForm>("_status");
+        bool Cancelled(CloseReason reason) => tray.OnUi(() =>
+        {
+            var closing = new FormClosingEventArgs(reason, false);
+            typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(status, new object[] { closing });
+            return closing.Cancel;
+        });
+        Assert.True(Cancelled(CloseReason.UserClosing));
+        Assert.False(Cancelled(CloseReason.WindowsShutDown));
+    }
+
+    [Fact]
     public void AccessRequestAsksForConsentAndSendsTheDecision()
     {
         foreach (var approve in new[] { true, false })
