@@ -67,7 +67,7 @@ public sealed class AgentIpcServer : IAsyncDisposable
         foreach (var pair in _clients.ToArray())
         {
             try { await pair.Value.WriteAsync(bytes, ct); await pair.Value.FlushAsync(ct); }
-            catch (IOException) { _clients.TryRemove(pair.Key, out _); await pair.Value.DisposeAsync(); }
+            catch (Exception exception) when (exception is IOException or ObjectDisposedException) { _clients.TryRemove(pair.Key, out _); await pair.Value.DisposeAsync(); }
         }
     }
     public async ValueTask DisposeAsync()

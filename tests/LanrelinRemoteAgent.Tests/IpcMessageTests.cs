@@ -43,3 +43,20 @@ public class AgentIpcClientTests
         Assert.False(client.IsConnected);
     }
 }
+
+public class AgentIpcServerTests
+{
+    [Fact]
+    public async Task BroadcastDropsAClientWhosePipeItsReaderAlreadyClosed()
+    {
+        await using var server = new AgentIpcServer();
+        var clients = (System.Collections.Concurrent.ConcurrentDictionary<Guid, System.IO.Pipes.NamedPipeServerStream>)typeof(AgentIpcServer).GetField("_clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(server)!;
+        var closed = new System.IO.Pipes.NamedPipeServerStream("LanrelinRemoteAgentClosed", System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte);
+        closed.Dispose();
+        clients[Guid.NewGuid()] = closed;
+
+        await server.BroadcastAsync(new IpcMessage(IpcMessageType.StatusRequest));
+
+        Assert.Empty(clients);
+    }
+}
