@@ -33,9 +33,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         };
         _icon.DoubleClick += (_, _) => ShowStatus();
         _status.StopRequested += (_, _) => StopSessionAsync();
-        // The user closing the status window only hides it, so it can be reopened from the tray;
-        // sign-out, shutdown and other closes go ahead.
-        _status.FormClosing += (_, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; _status.Hide(); } };
+        // Closing the status window only hides it, so it can be reopened from the tray; only
+        // sign-out and shutdown close it.
+        _status.FormClosing += (_, e) => { if (e.CloseReason != CloseReason.WindowsShutDown) { e.Cancel = true; _status.Hide(); } };
         _ipc.MessageReceived += OnMessage;
         // Tells the service the transport ended only while a session is tracked.
         _relay.Ended += async (_, e) =>
