@@ -1,6 +1,5 @@
 using Lanrelin.RemoteAgent.Core;
 using System.Diagnostics;
-using TrayProcess = System.Diagnostics.Process;
 
 namespace Lanrelin.RemoteAgent.Tray;
 
@@ -196,7 +195,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var logDir = Path.Combine(AgentConfigStore.DefaultDirectory, "logs");
         // Ensures the folder exists so Explorer does not open a missing path.
         Directory.CreateDirectory(logDir);
-        TrayProcess.Start(new ProcessStartInfo("explorer.exe", logDir) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe", logDir) { UseShellExecute = true });
     }
 
     /// <summary>
