@@ -79,7 +79,7 @@ internal static partial class Program
     }
 
     static void ShowMessage(string message, uint iconFlag) =>
-        NativeMethods.MessageBox(IntPtr.Zero, message, "Lanrelin Remote Support Agent Setup", 0x00000000 | iconFlag);
+        NativeMethods.MessageBox(IntPtr.Zero, message, "Lanrelin Remote Support Agent Setup", iconFlag);
 
     /// <summary>
     /// Embedded quotes are doubled, so a value of a"b is sent as "a""b", which keeps spaces or
