@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+
 namespace Lanrelin.RemoteAgent.Core;
 
 /// <summary>
@@ -27,10 +31,10 @@ public sealed class RustDeskRelayBackend(int rustDeskPort = 21118) : IAsyncDispo
     public async Task<bool> StartAsync(PendingSession session, string relayUrl, CancellationToken ct)
     {
         await StopAsync();
-        var rustDesk = new System.Net.Sockets.TcpClient();
-        try { await rustDesk.ConnectAsync(System.Net.IPAddress.Loopback, rustDeskPort); }
-        catch (System.Net.Sockets.SocketException) { rustDesk.Dispose(); return false; }
-        var relay = new System.Net.WebSockets.ClientWebSocket();
+        var rustDesk = new TcpClient();
+        try { await rustDesk.ConnectAsync(IPAddress.Loopback, rustDeskPort); }
+        catch (SocketException) { rustDesk.Dispose(); return false; }
+        var relay = new ClientWebSocket();
         try { await relay.ConnectAsync(new Uri(relayUrl + (relayUrl.Contains('?') ? "&" : "?") + "session_id=" + Uri.EscapeDataString(session.SessionId)), ct); }
         catch { relay.Dispose(); rustDesk.Dispose(); throw; }
         var transport = _current = new Transport(rustDesk, relay, new CancellationTokenSource());
@@ -69,7 +73,7 @@ public sealed class RustDeskRelayBackend(int rustDeskPort = 21118) : IAsyncDispo
         {
             var count = await stream.ReadAsync(buffer, 0, buffer.Length, transport.Stop.Token);
             if (count == 0) return "RustDesk closed the connection.";
-            await transport.Relay.SendAsync(new ArraySegment<byte>(buffer, 0, count), System.Net.WebSockets.WebSocketMessageType.Binary, true, transport.Stop.Token);
+            await transport.Relay.SendAsync(new ArraySegment<byte>(buffer, 0, count), WebSocketMessageType.Binary, true, transport.Stop.Token);
         }
     }
 
@@ -80,13 +84,13 @@ public sealed class RustDeskRelayBackend(int rustDeskPort = 21118) : IAsyncDispo
         while (true)
         {
             var received = await transport.Relay.ReceiveAsync(new ArraySegment<byte>(buffer), transport.Stop.Token);
-            if (received.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) return "The relay closed the connection.";
+            if (received.MessageType == WebSocketMessageType.Close) return "The relay closed the connection.";
             LastRemoteInputAt = DateTimeOffset.UtcNow;
             await stream.WriteAsync(buffer, 0, received.Count, transport.Stop.Token);
         }
     }
 
-    private sealed record Transport(System.Net.Sockets.TcpClient RustDesk, System.Net.WebSockets.ClientWebSocket Relay, CancellationTokenSource Stop)
+    private sealed record Transport(TcpClient RustDesk, ClientWebSocket Relay, CancellationTokenSource Stop)
     {
         public void Close() { Stop.Cancel(); Relay.Dispose(); RustDesk.Dispose(); }
     }
